@@ -62,7 +62,7 @@ namespace Pchp.Core
         public static bool IsEmpty(PhpValue value) => value.Object switch
         {
             null or false or 0L or "" or "0" => true,
-            PhpString s => s.ToString() is "" or "0",
+            PhpString s => IsEmpty(s.ToString()),
             PhpHashtable h => h.Count == 0,
             _ => false,
         };
